@@ -230,9 +230,9 @@ namespace WindowsVelriTrabile.App
                     return null;
                 }
                 return new CardStatus(
-                    ReadBoolean(root, "readerConnected"),
-                    ReadBoolean(root, "cardPresent"),
-                    ReadString(root, "readerName"),
+                    ReadBoolean(root, "reader_connected"),
+                    ReadBoolean(root, "card_present"),
+                    ReadString(root, "reader"),
                     ReadString(root, "atr"),
                     ReadString(root, "error")
                 );
