@@ -16,7 +16,8 @@ class Program
         {
             options.AddDefaultPolicy(policy =>
             {
-                policy.AllowAnyOrigin()
+                // Only the portal's pages may read the card from a browser, not any site visited.
+                policy.WithOrigins("https://velritra.example")
                       .AllowAnyMethod()
                       .AllowAnyHeader();
             });

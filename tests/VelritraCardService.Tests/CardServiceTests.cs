@@ -60,6 +60,12 @@ public class CardServiceTests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("application/octet-stream", response.Content.Headers.ContentType?.MediaType);
             Assert.Equal(expected, await response.Content.ReadAsByteArrayAsync());
+
+            // A page of another site that the user visits gets no leave to read the dump.
+            using HttpRequestMessage foreign = new(HttpMethod.Get, "/card-download");
+            foreign.Headers.Add("Origin", "https://other.example");
+            using HttpResponseMessage foreignResponse = await Client.SendAsync(foreign);
+            Assert.False(foreignResponse.Headers.Contains("Access-Control-Allow-Origin"));
         }
 
         await WaitForCardAsync(false);
