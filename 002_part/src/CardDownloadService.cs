@@ -43,59 +43,70 @@ public class CardDownloadService
     {
         0xFF, 0x54, 0x41, 0x43, 0x48, 0x4F // "TACHO"
     };
+    private readonly SemaphoreSlim _readLock = new(1, 1);
+
     public async Task<byte[]> ReadDriverCardDumpAsync()
     {
-        using var ctx = ContextFactory.Instance.Establish(SCardScope.System);
-        var readers = ctx.GetReaders();
-        if (readers == null || readers.Length == 0)
-            throw new InvalidOperationException("Aucun lecteur détecté");
-
-        string readerName = readers[0];
-
-        using var card = new IsoReader(
-            context: ctx,
-            readerName: readerName,
-            shareMode: SCardShareMode.Shared,
-            preferredProtocols: SCardProtocol.Any,
-            mustReleaseContext: false);
-
-        using var ms = new MemoryStream();
-
-        foreach (ushort fid in DriverCardFileIds)
+        // The service is a singleton and the card has one selected file: downloads run one at a time.
+        await _readLock.WaitAsync();
+        try
         {
-            Console.WriteLine($"[TACHO] Lecture FID {fid:X4}.");
+            using var ctx = ContextFactory.Instance.Establish(SCardScope.System);
+            var readers = ctx.GetReaders();
+            if (readers == null || readers.Length == 0)
+                throw new InvalidOperationException("Aucun lecteur détecté");
 
-            // 1) On sélectionne le DF.TACHO comme parent
-            SelectDfTacho(card);
+            string readerName = readers[0];
 
-            // 2) Sélection du fichier élémentaire (P2=0x0C)
-            bool exists = SelectEf(card, fid);
-            if (!exists)
+            using var card = new IsoReader(
+                context: ctx,
+                readerName: readerName,
+                shareMode: SCardShareMode.Shared,
+                preferredProtocols: SCardProtocol.Any,
+                mustReleaseContext: false);
+
+            using var ms = new MemoryStream();
+
+            foreach (ushort fid in DriverCardFileIds)
             {
-                // On ne fait pas planter tout le dump juste pour ça
-                Console.WriteLine($"[TACHO] EF {fid:X4} absent, on passe au suivant.");
-                continue;
+                Console.WriteLine($"[TACHO] Lecture FID {fid:X4}.");
+
+                // 1) On sélectionne le DF.TACHO comme parent
+                SelectDfTacho(card);
+
+                // 2) Sélection du fichier élémentaire (P2=0x0C)
+                bool exists = SelectEf(card, fid);
+                if (!exists)
+                {
+                    // On ne fait pas planter tout le dump juste pour ça
+                    Console.WriteLine($"[TACHO] EF {fid:X4} absent, on passe au suivant.");
+                    continue;
+                }
+
+                // 3) Lecture binaire complète avec chunk adaptatif
+                byte[] data = ReadBinaryFile(card);
+
+                // 4) Construction de l'entrée (FID + LEN + data)
+                if (data.Length == 0)
+                {
+                    Console.WriteLine($"[TACHO] FID {fid:X4} vide, skip.");
+                    continue;
+                }
+
+                var header = BuildDddHeader(fid, data.Length);
+
+                ms.Write(header, 0, header.Length);
+                ms.Write(data, 0, data.Length);
             }
 
-            // 3) Lecture binaire complète avec chunk adaptatif
-            byte[] data = ReadBinaryFile(card);
-
-            // 4) Construction de l'entrée (FID + LEN + data)
-            if (data.Length == 0)
-            {
-                Console.WriteLine($"[TACHO] FID {fid:X4} vide, skip.");
-                continue;
-            }
-
-            var header = BuildDddHeader(fid, data.Length);
-
-            ms.Write(header, 0, header.Length);
-            ms.Write(data, 0, data.Length);
+            var result = ms.ToArray();
+            Console.WriteLine($"[TACHO] Dump généré, taille = {result.Length} octets.");
+            return await Task.FromResult(result);
         }
-
-        var result = ms.ToArray();
-        Console.WriteLine($"[TACHO] Dump généré, taille = {result.Length} octets.");
-        return await Task.FromResult(result);
+        finally
+        {
+            _readLock.Release();
+        }
     }
     
 
