@@ -111,6 +111,14 @@ namespace WindowsVelriTrabile.App
         {
             try
             {
+                // The bridge is injected into every page, so only the portal's own pages may read
+                // the card or upload with its session; messages from any other site are ignored.
+                if (!Uri.TryCreate(e.Source, UriKind.Absolute, out Uri? source) || source.Scheme != Uri.UriSchemeHttps
+                    || (!source.Host.Equals("velritra.example", StringComparison.OrdinalIgnoreCase)
+                    && !source.Host.EndsWith(".velritra.example", StringComparison.OrdinalIgnoreCase)))
+                {
+                    return;
+                }
                 using JsonDocument document = JsonDocument.Parse(e.WebMessageAsJson);
                 JsonElement root = document.RootElement;
                 if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("type", out JsonElement type))
