@@ -1,5 +1,5 @@
 // Stand-in for the NuGet package PCSC.Iso7816, which the registry does not serve: only the members
-// that 002_part calls, sending the APDUs through the PCSC stand-in beside it.
+// that the card service calls, sending the APDUs through the PCSC stand-in beside it.
 namespace PCSC.Iso7816
 {
     public enum IsoCase

@@ -1,5 +1,5 @@
 // Stand-in for the NuGet package PCSC, which the registry does not serve: only the members that
-// 002_part calls, doing the real work through pcsc-lite's client library libpcsclite.so.1.
+// the card service calls, doing the real work through pcsc-lite's client library libpcsclite.so.1.
 using System.Runtime.InteropServices;
 using System.Text;
 
