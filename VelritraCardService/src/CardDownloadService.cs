@@ -101,7 +101,7 @@ public class CardDownloadService
 
             var result = ms.ToArray();
             Console.WriteLine($"[TACHO] Dump généré, taille = {result.Length} octets.");
-            return await Task.FromResult(result);
+            return result;
         }
         finally
         {
@@ -240,7 +240,7 @@ public class CardDownloadService
                 INS = 0xB0,
                 P1 = P1,
                 P2 = P2,
-                Le = (byte)chunkSize
+                Le = chunkSize
             };
 
             var resp = card.Transmit(apdu);

@@ -1,10 +1,3 @@
-using PCSC;
-using PCSC.Iso7816;
-
-using System.Net.Http;
-
-
-
 class Program
 {
     static void Main(string[] args)
