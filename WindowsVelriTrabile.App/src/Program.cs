@@ -97,7 +97,7 @@ namespace WindowsVelriTrabile.App
                 try { await EnsureCardServiceRunningAsync(); }
                 catch (Exception ex) { Log("CardService indisponible au démarrage : " + ex); }
                 Web.CoreWebView2.Navigate(HomeUrl);
-                Log("WebView démarrée. Service réel : http://localhost:9876");
+                Log("WebView démarrée. Service réel : " + CardServiceBaseUrl);
             }
             catch (Exception ex)
             {
