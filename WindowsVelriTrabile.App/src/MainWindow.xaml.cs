@@ -113,9 +113,7 @@ namespace WindowsVelriTrabile.App
             {
                 // The bridge is injected into every page, so only the portal's own pages may read
                 // the card or upload with its session; messages from any other site are ignored.
-                if (!Uri.TryCreate(e.Source, UriKind.Absolute, out Uri? source) || source.Scheme != Uri.UriSchemeHttps
-                    || (!source.Host.Equals("velritra.example", StringComparison.OrdinalIgnoreCase)
-                    && !source.Host.EndsWith(".velritra.example", StringComparison.OrdinalIgnoreCase)))
+                if (!Uri.TryCreate(e.Source, UriKind.Absolute, out Uri? source) || !IsPortalUri(source))
                 {
                     return;
                 }
@@ -452,8 +450,7 @@ namespace WindowsVelriTrabile.App
             // The URL comes from the page payload, and the session cookies are attached below, so
             // only https on velritra.example or a subdomain of it is accepted. The leading dot in
             // the suffix check keeps a host such as "evilvelritra.example" from matching.
-            if (uploadUri.Scheme != Uri.UriSchemeHttps || (!uploadUri.Host.Equals("velritra.example", StringComparison.OrdinalIgnoreCase)
-                && !uploadUri.Host.EndsWith(".velritra.example", StringComparison.OrdinalIgnoreCase)))
+            if (!IsPortalUri(uploadUri))
             {
                 throw new InvalidOperationException("URL d'upload refusée : " + uploadUri);
             }
@@ -533,6 +530,12 @@ namespace WindowsVelriTrabile.App
                 }
             }
             return responseText;
+        }
+
+        private static bool IsPortalUri(Uri uri)
+        {
+            return uri.Scheme == Uri.UriSchemeHttps && (uri.Host.Equals("velritra.example", StringComparison.OrdinalIgnoreCase)
+                || uri.Host.EndsWith(".velritra.example", StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
